@@ -190,7 +190,7 @@ internal sealed class NumericBrowserBridge : IDisposable
                 client.Pending = answer;
             }
             var message = new byte[8];
-            BinaryPrimitives.WriteInt64LittleEndian(message, (long)context.Foreground);
+            BinaryPrimitives.WriteInt64LittleEndian(message, context.Foreground);
             await client.Pipe.WriteAsync(message, timeout.Token);
             NumericCiTrace.Mark("router-sent-request");
             var value = await answer.Task.WaitAsync(timeout.Token);
@@ -308,7 +308,7 @@ internal static class NumericBrowserHost
             using var v2 = new NativeChannel();
             // The host serves both the V1 and V2 router pipes, writing to the same browser output.
             var channels = Task.WhenAll(ConnectAsync("V1", v1, browserOutput, cancellation.Token), ConnectAsync("V2", v2, browserOutput, cancellation.Token));
-            object? fatal = null;
+            Exception? fatal = null;
             try
             {
                 var length = new byte[4];
@@ -341,7 +341,7 @@ internal static class NumericBrowserHost
             v1.Dispose();
             v2.Dispose();
             await channels;
-            if (fatal != null) ExceptionDispatchInfo.Capture((Exception)fatal).Throw();
+            if (fatal != null) ExceptionDispatchInfo.Capture(fatal).Throw();
         }
 
         async Task ConnectAsync(string edition, NativeChannel channel, Stream output, CancellationToken token)
