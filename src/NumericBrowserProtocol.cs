@@ -123,7 +123,6 @@ internal sealed class NumericBrowserBridge : IDisposable
 
     internal bool Read(InputContext context)
     {
-        long now;
         lock (gate)
         {
             NumericCiTrace.Mark("router-eligible-field");
@@ -131,7 +130,7 @@ internal sealed class NumericBrowserBridge : IDisposable
             // unset handle or a change of focus reads as not numeric.
             if (disposed || clients.Count == 0 || context.Foreground == 0 || NumericPeer.GetForegroundWindow() != context.Foreground) return false;
             var foregroundProcess = NumericPeer.WindowProcess(context.Foreground);
-            now = Environment.TickCount64;
+            var now = Environment.TickCount64;
             var numericInBrowser = false;
             foreach (var client in clients)
             {
@@ -155,11 +154,10 @@ internal sealed class NumericBrowserBridge : IDisposable
 
     internal bool Matches(InputContext context)
     {
-        long now;
         lock (gate)
         {
             if (disposed || !NumericPeer.Installed(Environment.ProcessPath, Edition)) return false;
-            now = Environment.TickCount64;
+            var now = Environment.TickCount64;
             try
             {
                 // Besides freshness, the pipe's peer must still be the same browser process and
