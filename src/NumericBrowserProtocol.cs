@@ -290,8 +290,6 @@ internal static class NumericBrowserHost
 
     sealed class Session(NumericPeer.ProcessIdentity browser, nint parentWindow)
     {
-        readonly NumericPeer.ProcessIdentity browserProcess = browser;
-        readonly nint parentHandle = parentWindow;
         readonly object gate = new();
         readonly SemaphoreSlim send = new(1);
         TaskCompletionSource<bool>? waiting;
@@ -378,12 +376,12 @@ internal static class NumericBrowserHost
                 var window = (nint)BinaryPrimitives.ReadInt64LittleEndian(request);
                 // When Chrome supplied a parent window, the queried window must be its top-level
                 // window, and in every case it must be the browser's foreground window.
-                var routed = (parentHandle == 0 || NumericPeer.TopLevel(parentHandle) == window) && NumericPeer.IsForeground(window, browserProcess);
+                var routed = (parentWindow == 0 || NumericPeer.TopLevel(parentWindow) == window) && NumericPeer.IsForeground(window, browser);
                 NumericCiTrace.Mark(routed ? "host-window-matches" : "host-window-rejected");
                 if (routed) routed = await AskBrowserAsync(window, output, token);
                 // Foreground is checked again after the browser replies, so focus lost while
                 // waiting yields 0.
-                var stillForeground = routed && NumericPeer.IsForeground(window, browserProcess);
+                var stillForeground = routed && NumericPeer.IsForeground(window, browser);
                 answer[0] = stillForeground ? (byte)1 : (byte)0;
                 await pipe.WriteAsync(answer, token);
             }
@@ -396,7 +394,7 @@ internal static class NumericBrowserHost
             await send.WaitAsync(token);
             try
             {
-                if (!NumericPeer.IsForeground(window, browserProcess)) return false;
+                if (!NumericPeer.IsForeground(window, browser)) return false;
                 var reply = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 long id;
                 lock (gate)
